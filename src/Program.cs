@@ -25,6 +25,10 @@ namespace WelvoBex
         static HttpClient client = new HttpClient();
         static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "show")
+                show().Wait();
+            else
+                RegisterDevice().Wait();
         }
         /// <summary>
         /// Any exception raised here or in RequestKeyAsync is caught at the bottom. This covers
