@@ -57,7 +57,7 @@ namespace WelvoBex.Tests
 
         public void Dispose()
         {
-            Process.GetProcessById(server.Id).Kill();
+            server.Kill();
             server.WaitForExit();
         }
     }
