@@ -57,24 +57,24 @@ namespace WelvoBex
             {
                 // WMI returns one row per adapter configuration, including adapters that have no
                 // hardware address. Those rows carry a null MACAddress and are skipped below.
-                var searcher = new ManagementObjectSearcher(
-                    "SELECT * FROM Win32_NetworkAdapterConfiguration");
-
-                var macs = searcher.Get();
-
-                int i = 0;
-                foreach (ManagementObject mac in macs)
+                using (var searcher = new ManagementObjectSearcher(
+                    "SELECT * FROM Win32_NetworkAdapterConfiguration"))
+                using (var macs = searcher.Get())
                 {
-                    if (mac["MACAddress"] != null)
+                    int i = 0;
+                    foreach (ManagementObject mac in macs)
                     {
-                        // The counter advances only for kept rows, so names run MAC1, MAC2 and so
-                        // on without gaps.
-                        i++;
-                        result.Add(new Model.Keys()
+                        if (mac["MACAddress"] != null)
                         {
-                            Name = "MAC" + i.ToString(),
-                            Key = mac["MACAddress"].ToString()
-                        });
+                            // The counter advances only for kept rows, so names run MAC1, MAC2 and
+                            // so on without gaps.
+                            i++;
+                            result.Add(new Model.Keys()
+                            {
+                                Name = "MAC" + i.ToString(),
+                                Key = mac["MACAddress"].ToString()
+                            });
+                        }
                     }
                 }
 
@@ -131,28 +131,28 @@ namespace WelvoBex
             // 1. Kısım: WMI Sorgusu
             try
             {
-                ManagementObjectSearcher searcher =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-
-                ManagementObjectCollection disks = searcher.Get();
-
-                int i = 0;
-                foreach (ManagementObject disk in disks)
+                using (ManagementObjectSearcher searcher =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive"))
+                using (ManagementObjectCollection disks = searcher.Get())
                 {
-                    i++;
-                    // A disk whose SerialNumber is null makes ToString throw, which abandons the
-                    // WMI pass. Entries already added stay in the list, and the PowerShell entries
-                    // are appended after them, numbered again from DeviceID1.
-                    list.Add(new Model.Keys()
+                    int i = 0;
+                    foreach (ManagementObject disk in disks)
                     {
-                        Name = "DeviceID" + i.ToString(),
-                        Key = disk["SerialNumber"].ToString()
-                    });
+                        i++;
+                        // A disk whose SerialNumber is null makes ToString throw, which abandons
+                        // the WMI pass. The entries already added are dropped, and the PowerShell
+                        // pass lists every disk from DeviceID1.
+                        list.Add(new Model.Keys()
+                        {
+                            Name = "DeviceID" + i.ToString(),
+                            Key = disk["SerialNumber"].ToString()
+                        });
+                    }
                 }
 
                 if (list.Count > 0) return list;
             }
-            catch (Exception) { }
+            catch (Exception) { list.Clear(); }
 
             // 2. Kısım: PowerShell Alternatifi
             try
@@ -193,27 +193,27 @@ namespace WelvoBex
             // 1. Kısım: WMI Sorgusu
             try
             {
-                ManagementObjectSearcher searcher =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-
-                ManagementObjectCollection mObject = searcher.Get();
-
-                int i = 0;
-                foreach (ManagementObject management in mObject)
+                using (ManagementObjectSearcher searcher =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_Processor"))
+                using (ManagementObjectCollection mObject = searcher.Get())
                 {
-                    i++;
-                    // A null ProcessorId throws here and moves control to the PowerShell pass,
-                    // just as a null disk serial does.
-                    list.Add(new Model.Keys()
+                    int i = 0;
+                    foreach (ManagementObject management in mObject)
                     {
-                        Name = "ProcessorId" + i.ToString(),
-                        Key = management["ProcessorId"].ToString()
-                    });
+                        i++;
+                        // A null ProcessorId throws here and moves control to the PowerShell
+                        // pass, just as a null disk serial does.
+                        list.Add(new Model.Keys()
+                        {
+                            Name = "ProcessorId" + i.ToString(),
+                            Key = management["ProcessorId"].ToString()
+                        });
+                    }
                 }
 
                 if (list.Count > 0) return list;
             }
-            catch (Exception) { }
+            catch (Exception) { list.Clear(); }
 
             // 2. Kısım: PowerShell Alternatifi
             try
@@ -255,20 +255,20 @@ namespace WelvoBex
             // 1. Kısım: WMI Sorgusu
             try
             {
-                ManagementObjectSearcher searcher =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
-
-                ManagementObjectCollection mObject = searcher.Get();
-
-                int i = 0;
-                foreach (ManagementObject management in mObject)
+                using (ManagementObjectSearcher searcher =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_BIOS"))
+                using (ManagementObjectCollection mObject = searcher.Get())
                 {
-                    i++;
-                    list.Add(new Model.Keys()
+                    int i = 0;
+                    foreach (ManagementObject management in mObject)
                     {
-                        Name = "BIOS" + i.ToString(),
-                        Key = management["SerialNumber"].ToString()
-                    });
+                        i++;
+                        list.Add(new Model.Keys()
+                        {
+                            Name = "BIOS" + i.ToString(),
+                            Key = management["SerialNumber"].ToString()
+                        });
+                    }
                 }
 
                 if (list.Count > 0) return list;
