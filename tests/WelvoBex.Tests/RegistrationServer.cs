@@ -1,6 +1,6 @@
 /*
  * Starts stubs/register_server.py on a free loopback port for the tests of one class, counts the
- * registration requests it logs, and ends it by its process id.
+ * registration requests it logs, and ends it when the tests are done.
  */
 using System;
 using System.Diagnostics;
