@@ -195,10 +195,10 @@ namespace WelvoBex
             {
                 using (ManagementObjectSearcher searcher =
                     new ManagementObjectSearcher("SELECT * FROM Win32_Processor"))
-                using (ManagementObjectCollection mObject = searcher.Get())
+                using (ManagementObjectCollection processors = searcher.Get())
                 {
                     int i = 0;
-                    foreach (ManagementObject management in mObject)
+                    foreach (ManagementObject processor in processors)
                     {
                         i++;
                         // A null ProcessorId throws here and moves control to the PowerShell
@@ -206,7 +206,7 @@ namespace WelvoBex
                         list.Add(new Model.Keys()
                         {
                             Name = "ProcessorId" + i.ToString(),
-                            Key = management["ProcessorId"].ToString()
+                            Key = processor["ProcessorId"].ToString()
                         });
                     }
                 }
@@ -257,16 +257,16 @@ namespace WelvoBex
             {
                 using (ManagementObjectSearcher searcher =
                     new ManagementObjectSearcher("SELECT * FROM Win32_BIOS"))
-                using (ManagementObjectCollection mObject = searcher.Get())
+                using (ManagementObjectCollection bioses = searcher.Get())
                 {
                     int i = 0;
-                    foreach (ManagementObject management in mObject)
+                    foreach (ManagementObject bios in bioses)
                     {
                         i++;
                         list.Add(new Model.Keys()
                         {
                             Name = "BIOS" + i.ToString(),
-                            Key = management["SerialNumber"].ToString()
+                            Key = bios["SerialNumber"].ToString()
                         });
                     }
                 }
