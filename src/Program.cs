@@ -39,7 +39,7 @@ namespace WelvoBex
         {
             try
             {
-                Model.Response response = new Model.Response();
+                Model.Response response;
                 //Zaten alınmış ve 15 gün geçerli bir anahtar olmalı
                 ObjectCache cache = MemoryCache.Default;
                 // The "as string" cast yields null when nothing is cached under "KEY", and that

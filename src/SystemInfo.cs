@@ -316,8 +316,7 @@ namespace WelvoBex
         private List<Model.Keys> currentSystemIp()
         {
             var list = new List<Model.Keys>();
-            string ip = "";
-            ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(
+            string ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(
                     x => x.AddressFamily == AddressFamily.InterNetwork).ToString();
 
             list.Add(new Model.Keys()
