@@ -86,7 +86,7 @@ namespace WelvoBex
             {
             }
 
-            // 2. Kısım: PowerShell Üzerinden Alma ve Ayrıştırma
+            // PowerShell Üzerinden Alma ve Ayrıştırma
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -128,7 +128,7 @@ namespace WelvoBex
         {
             List<Model.Keys> list = new List<Model.Keys>();
 
-            // 1. Kısım: WMI Sorgusu
+            // WMI Sorgusu
             try
             {
                 using (ManagementObjectSearcher searcher =
@@ -154,7 +154,7 @@ namespace WelvoBex
             }
             catch (Exception) { list.Clear(); }
 
-            // 2. Kısım: PowerShell Alternatifi
+            // PowerShell Alternatifi
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -190,7 +190,7 @@ namespace WelvoBex
         {
             List<Model.Keys> list = new List<Model.Keys>();
 
-            // 1. Kısım: WMI Sorgusu
+            // WMI Sorgusu
             try
             {
                 using (ManagementObjectSearcher searcher =
@@ -215,7 +215,7 @@ namespace WelvoBex
             }
             catch (Exception) { list.Clear(); }
 
-            // 2. Kısım: PowerShell Alternatifi
+            // PowerShell Alternatifi
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -252,7 +252,7 @@ namespace WelvoBex
         {
             List<Model.Keys> list = new List<Model.Keys>();
 
-            // 1. Kısım: WMI Sorgusu
+            // WMI Sorgusu
             try
             {
                 using (ManagementObjectSearcher searcher =
@@ -275,7 +275,7 @@ namespace WelvoBex
             }
             catch (Exception) { }
 
-            // 2. Kısım: PowerShell Alternatifi
+            // PowerShell Alternatifi
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo();
