@@ -42,9 +42,9 @@ namespace WelvoBex
             informations.MachineName = Environment.MachineName;
             informations.RequestDate = DateTime.Now;
             informations.AuthKeys = new List<Model.Keys>();
-            // Concat is lazy, so ToList is what actually runs the readers, in this order. The
-            // hardware readers swallow their own exceptions, but one from currentSystemIp escapes
-            // to the caller.
+            // The readers run in this order as the Concat arguments are built. The hardware
+            // readers swallow their own exceptions, but one from currentSystemIp escapes to the
+            // caller.
             informations.AuthKeys = informations.AuthKeys.Concat(MacAddress()).Concat(BIOS()).Concat(Processor()).Concat(HardDiscIDs()).Concat(currentSystemIp()).ToList();
             return informations;
         }
@@ -383,10 +383,10 @@ namespace WelvoBex
         }
 
         /// <summary>
-        /// Hex-encodes the server key's bytes, taken in Encoding.Default (UTF-8 on .NET), and
-        /// appends the client code unchanged. BitConverter gives "61-62" for "ab", and removing the
-        /// dashes leaves "6162". With client code "7" the result is "61627". A null serverKey makes
-        /// GetBytes throw.
+        /// Hex-encodes the server key's bytes, taken in Encoding.Default (the ANSI code page on
+        /// Windows, UTF-8 under Mono), and appends the client code unchanged. BitConverter gives
+        /// "61-62" for "ab", and removing the dashes leaves "6162". With client code "7" the result
+        /// is "61627". A null serverKey makes GetBytes throw.
         /// </summary>
         public string GetEncryptedKey(string clientCode, string serverKey)
         {
